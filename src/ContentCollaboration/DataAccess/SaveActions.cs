@@ -1,0 +1,10 @@
+namespace EPiServer.ContentCollaboration.DataAccess
+{
+    public enum SaveActions
+    {
+        None,
+        Save,
+        Update,
+        Delete
+    }
+}

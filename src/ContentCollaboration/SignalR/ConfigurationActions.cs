@@ -1,0 +1,7 @@
+namespace EPiServer.ContentCollaboration.SignalR
+{
+    public static class ConfigruationActions
+    {
+        public const string UPDATE = "globalConfiguration_update";
+    }
+}
