@@ -61,9 +61,10 @@ namespace EPiServer.ContentCollaboration.Configuration
                                 }
                             }
 
-                            settings = ConfigurationManager
-                                            .OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = localPath }, ConfigurationUserLevel.None)
-                                            .GetSection("contentCollaboration") as ContentCollaborationSection;
+                            var configuration = ConfigurationManager
+                                            .OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = localPath }, ConfigurationUserLevel.None);
+                            settings = configuration.GetSection("contentCollaboration") as ContentCollaborationSection;
+                            settings.CurrentConfiguration = configuration;
                         }
 
                     }
@@ -71,6 +72,9 @@ namespace EPiServer.ContentCollaboration.Configuration
                 return settings;
             }
         }
+
+        /// <summary>The configuration this section was opened from (Mono's ConfigurationElement lacks CurrentConfiguration).</summary>
+        public new System.Configuration.Configuration CurrentConfiguration { get; private set; }
 
         [ConfigurationProperty("signalrSettings", IsRequired = false)]
         public SignalrSettingsElement SignalrSettings

@@ -87,7 +87,7 @@ namespace EPiServer.ContentCollaboration.Notification
                     {
                         if (feedItem.ActivityType == null || !feedItem.ActivityType.Equals(ActivityTypes.NewDraftFromHere.ToString()))
                         {
-                            var subscribeType = (content.IsPublished() || content.IsPreviouslyPublished() ? SubscribeTypes.Publish : SubscribeTypes.Save);
+                            var subscribeType = (content.IsPublished() || content.IsPreviouslyPublished() ? SubscribeTypes.LanguageOnly : SubscribeTypes.VersionUntilPublished);
                             SubscribeMap subscription = _subscribeRepository.Register(userName, contentLink, language, feedItem.CreatedDate, subscribeType);
 
                             if (subscription != null)

@@ -34,7 +34,7 @@ namespace EPiServer.ContentCollaboration.Rest
         {
             if (!HasAccess(contentLink)) return Rest(null, range);
 
-            if (id.HasValue) return Rest(_feedDataRepository.Get(id.Value).ToViewModel<FeedDataViewModel>());
+            if (id.HasValue) return Rest(_feedDataRepository.Get(id.Value).ToViewModel<FeedDataViewModel, FeedData>());
             if (parentFeedId.HasValue) return GetChildren(parentFeedId, contentLink, users, sortColumns, range, isShowAll);
 
             return Rest(null, range);
@@ -62,7 +62,7 @@ namespace EPiServer.ContentCollaboration.Rest
 
             var result = new RestResult
             {
-                Data = feedDatas.Select(f => f.ToViewModel<FeedDataViewModel>()),
+                Data = feedDatas.Select(f => f.ToViewModel<FeedDataViewModel, FeedData>()),
                 Range = range
             };
             return result;

@@ -62,7 +62,7 @@ namespace EPiServer.ContentCollaboration.Rest
                                              .FirstOrDefault(s => s.IsActive);
             if (subscribeMap != null)
             {
-                return subscribeMap.ToViewModel<ContentSubscriptionViewModel>();
+                return subscribeMap.ToViewModel<ContentSubscriptionViewModel, SubscribeMap>();
             }
 
             return null;
@@ -77,7 +77,7 @@ namespace EPiServer.ContentCollaboration.Rest
                 var feed = _feedDataRepository.Service().Get(notification.FeedId);
                 if (feed != null)
                 {
-                    var feedViewModel = feed.ToViewModel<FeedDataViewModel>();
+                    var feedViewModel = feed.ToViewModel<FeedDataViewModel, FeedData>();
                     feedViewModel.FromSubscribeMap = GetSubscribeMapBelongToTheNotification(notification);
                     feedDatas.Add(feedViewModel);
                 }
@@ -118,11 +118,11 @@ namespace EPiServer.ContentCollaboration.Rest
                         IsActive = false,
                         LanguageName = language,
                         LanguageDisplayName = ServiceLocator.Current.GetInstance<LanguageBranchRepository>().Load(language).Culture.DisplayName,
-                        SubscribeType = content.IsPublished() ? SubscribeTypes.All.ToString() : SubscribeTypes.ContentVersion.ToString()
+                        SubscribeType = content.IsPublished() ? SubscribeTypes.All.ToString() : SubscribeTypes.VersionUntilPublished.ToString()
                     };
             }
 
-            return subMapBelongToTheNotification.ToViewModel<ContentSubscriptionViewModel>();
+            return subMapBelongToTheNotification.ToViewModel<ContentSubscriptionViewModel, SubscribeMap>();
         }
     }
 }

@@ -186,7 +186,7 @@ namespace EPiServer.ContentCollaboration.SignalR
             SubscribeTypes? subscribeType = postedData.SubscribeType;
             if (subscribeType == null)
             {
-                subscribeType = content.IsPublished() ? SubscribeTypes.All : SubscribeTypes.ContentVersion;
+                subscribeType = content.IsPublished() ? SubscribeTypes.All : SubscribeTypes.VersionUntilPublished;
             }
 
             await Task.Run(async () =>

@@ -1,10 +1,7 @@
 using EPiServer.ContentCollaboration.DataAccess;
 using EPiServer.ContentCollaboration.Notification;
-using EPiServer.ContentCollaboration.SignalR.ViewModel;
 using EPiServer.Core;
 using EPiServer.Security;
-using EPiServer.Shell.Profile;
-using EPiServer.Shell.Security;
 using EPiServer.ServiceLocation;
 using Microsoft.AspNet.SignalR;
 using System;

@@ -1,3 +1,4 @@
+using EPiServer.ContentCollaboration.Core;
 using EPiServer.ContentCollaboration.Extensions;
 using EPiServer.Logging;
 using EPiServer.ServiceLocation;

@@ -4,7 +4,6 @@ using System.Linq;
 using EPiServer.Data.Dynamic;
 using EPiServer.Data;
 using EPiServer.Events.Clients;
-using EPiServer.Framework.Cache;
 using EPiServer.Framework;
 using EPiServer.Security;
 using EPiServer.ServiceLocation;

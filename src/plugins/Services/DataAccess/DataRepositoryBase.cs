@@ -105,6 +105,16 @@ namespace EPiServer.ContentCollaboration.DataAccess
             });
         }
 
+        protected void InsertOrUpdateItemToCacheAndRepository(TModel item, string cacheKey)
+        {
+            InsertOrUpdateItemToCacheAndRepository(item, cacheKey, i => i.Equals(item));
+        }
+
+        protected void DeleteItem(TModel item, string cacheKey)
+        {
+            DeleteItem(item, cacheKey, i => i.Equals(item));
+        }
+
         protected virtual void InsertUpdateDeleteItemFromCache(TModel item, string cacheKey, Func<TModel, bool> comparer)
         {
             _logger.Debug("Insert/Update/Delete a specific item from cache");
