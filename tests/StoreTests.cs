@@ -70,9 +70,9 @@ namespace EPiServer.ContentCollaboration.Tests
             host.Finish();
 
             var limited = After(host, "Content-Range: items 0-3/3");
-            Assert.Contains("c3", limited);
-            Assert.DoesNotContain("c4", limited);
-            Assert.Contains("c4", After(host, "Content-Range: items 0-4/4"));
+            Assert.Contains("\"Message\":\"c3\"", limited);
+            Assert.DoesNotContain("\"Message\":\"c4\"", limited);
+            Assert.Contains("\"Message\":\"c4\"", After(host, "Content-Range: items 0-4/4"));
         }
 
         [Fact]
@@ -85,9 +85,9 @@ namespace EPiServer.ContentCollaboration.Tests
             host.Finish();
 
             var clipped = After(host, "Content-Range: items 2-2/4");
-            Assert.Contains("c3", clipped);
-            Assert.Contains("c4", clipped);
-            Assert.DoesNotContain("c2", clipped);
+            Assert.Contains("\"Message\":\"c3\"", clipped);
+            Assert.Contains("\"Message\":\"c4\"", clipped);
+            Assert.DoesNotContain("\"Message\":\"c2\"", clipped);
             Assert.Equal("[]", After(host, "Content-Range: items 9-12/4"));
         }
 
@@ -119,7 +119,7 @@ namespace EPiServer.ContentCollaboration.Tests
             var answers = host.Output.Where(l => l.StartsWith("{") || l.StartsWith("[")).ToList();
             Assert.Contains("\"ContentLink\":\"6\",\"IsActive\":true,\"SubscribeType\":\"All\"", answers[0]);
             Assert.Contains("\"ContentLink\":\"7\",\"IsActive\":false,\"SubscribeType\":\"VersionUntilPublished\"", answers[1]);
-            Assert.True(answers[2].IndexOf("\"c4\"") < answers[2].IndexOf("\"c1\""));
+            Assert.True(answers[2].IndexOf("\"Message\":\"c4\"") < answers[2].IndexOf("\"Message\":\"c1\""));
             Assert.Contains("\"FromSubscribeMap\":{", answers[2]);
             Assert.DoesNotContain("bob on news", answers[2]);
         }
