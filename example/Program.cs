@@ -51,8 +51,8 @@ namespace ExampleHost
                 File.Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)), true);
             }
             var module = Path.Combine(root, "modules", typeof(ContentCollaborationModule).Assembly.GetName().Name);
-            foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories).Where(f => f.EndsWith(".config") && Path.GetDirectoryName(f) + "/" == output
-                && !f.EndsWith(".exe.config") || f.Contains("/lang/") || f.Contains("/Web/Admin/")))
+            var moduleFiles = new[] { "lang", "Web" }.SelectMany(folder => Directory.GetFiles(Path.Combine(output, folder), "*", SearchOption.AllDirectories));
+            foreach (var file in moduleFiles.Concat(new[] { Path.Combine(output, "ContentCollaboration.config") }))
             {
                 var target = Path.Combine(module, file.Substring(output.Length));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -233,13 +233,12 @@ namespace ExampleHost
             {
                 Print("module " + JsonConvert.SerializeObject(module.CreateViewModel(moduleTable, null)));
             }
-            var types = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.GlobalAssemblyCache && !a.IsDynamic).SelectMany(a => a.GetTypes()).ToList();
-            foreach (var type in types.Where(t => t.IsDefined(typeof(ComponentAttribute), false)))
+            foreach (var type in LoadedClasses.All.Where(t => t.IsDefined(typeof(ComponentAttribute), false)))
             {
                 var component = (ComponentDefinitionBase)Activator.CreateInstance(type);
                 Print("component " + component.WidgetType + ": " + component.Title + " - " + component.Description);
             }
-            foreach (var type in types)
+            foreach (var type in LoadedClasses.All)
             {
                 foreach (GuiPlugInAttribute plugIn in type.GetCustomAttributes(typeof(GuiPlugInAttribute), false).Where(p => ((GuiPlugInAttribute)p).Area.HasFlag(PlugInArea.AdminMenu)))
                 {
@@ -261,7 +260,7 @@ namespace ExampleHost
             }
             var parts = url.Split(new[] { '?' }, 2);
             var request = new HostWorkerRequest(parts[0].TrimStart('/'), parts.Length > 1 ? parts[1] : "", verb, user,
-                range == null ? null : range.Replace("items=", "items="), form == null ? null : Encoding.UTF8.GetBytes(form));
+                range, form == null ? null : Encoding.UTF8.GetBytes(form));
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne(TimeSpan.FromSeconds(60));
             var body = Encoding.UTF8.GetString(request.Body.ToArray());

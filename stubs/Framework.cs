@@ -64,9 +64,7 @@ namespace EPiServer.Framework.Initialization
                 try { Assembly.Load(AssemblyName.GetAssemblyName(file)); }
                 catch (BadImageFormatException) { }
             }
-            var types = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.GlobalAssemblyCache && !a.IsDynamic)
-                .SelectMany(a => a.GetTypes())
-                .Where(t => typeof(IInitializableModule).IsAssignableFrom(t) && t.IsDefined(typeof(InitializableModuleAttribute), false));
+            var types = LoadedClasses.All.Where(t => typeof(IInitializableModule).IsAssignableFrom(t) && t.IsDefined(typeof(InitializableModuleAttribute), false));
             foreach (var type in types) Add(type);
             foreach (var module in _modules) module.Initialize(this);
         }

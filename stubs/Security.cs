@@ -42,9 +42,9 @@ namespace EPiServer.Security
         public static AccessLevel QueryAccess(this IContent content)
         {
             var siteContent = content as SiteContent;
-            var principal = PrincipalInfo.CurrentPrincipal;
+            var principal = PrincipalInfo.Current;
             if (siteContent == null || siteContent.Readers.Length == 0) return AccessLevel.Read;
-            return siteContent.Readers.Any(r => r.Equals(PrincipalInfo.Current.Name, StringComparison.OrdinalIgnoreCase) || (principal != null && principal.IsInRole(r)))
+            return siteContent.Readers.Any(r => r.Equals(principal.Name, StringComparison.OrdinalIgnoreCase) || (principal.Principal != null && principal.Principal.IsInRole(r)))
                 ? AccessLevel.Read : AccessLevel.NoAccess;
         }
     }

@@ -27,6 +27,19 @@ namespace EPiServer.ServiceLocation
         public T Service { get { return ServiceLocator.Current.GetInstance<T>(); } }
     }
 
+    /// <summary>The classes of the loaded assemblies outside the GAC, read once: the CMS has loaded bin before the first read.</summary>
+    public static class LoadedClasses
+    {
+        private static readonly Lazy<List<Type>> _all = new Lazy<List<Type>>(() =>
+            AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.GlobalAssemblyCache && !a.IsDynamic).SelectMany(assembly =>
+            {
+                try { return assembly.GetTypes(); }
+                catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
+            }).Where(t => t.IsClass && !t.IsAbstract).ToList());
+
+        public static IEnumerable<Type> All { get { return _all.Value; } }
+    }
+
     public class ServiceLocator
     {
         private static readonly Lazy<ServiceLocator> _current = new Lazy<ServiceLocator>(() => new ServiceLocator());
@@ -37,19 +50,13 @@ namespace EPiServer.ServiceLocation
 
         private ServiceLocator()
         {
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.GlobalAssemblyCache && !a.IsDynamic))
+            foreach (var type in LoadedClasses.All)
             {
-                Type[] types;
-                try { types = assembly.GetTypes(); }
-                catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-                foreach (var type in types.Where(t => t.IsClass && !t.IsAbstract))
+                foreach (ServiceConfigurationAttribute attribute in type.GetCustomAttributes(typeof(ServiceConfigurationAttribute), false))
                 {
-                    foreach (ServiceConfigurationAttribute attribute in type.GetCustomAttributes(typeof(ServiceConfigurationAttribute), false))
-                    {
-                        var serviceType = attribute.ServiceType ?? type;
-                        if (!_registrations.ContainsKey(serviceType)) _registrations[serviceType] = new List<KeyValuePair<Type, ServiceInstanceScope>>();
-                        _registrations[serviceType].Add(new KeyValuePair<Type, ServiceInstanceScope>(type, attribute.Lifecycle));
-                    }
+                    var serviceType = attribute.ServiceType ?? type;
+                    if (!_registrations.ContainsKey(serviceType)) _registrations[serviceType] = new List<KeyValuePair<Type, ServiceInstanceScope>>();
+                    _registrations[serviceType].Add(new KeyValuePair<Type, ServiceInstanceScope>(type, attribute.Lifecycle));
                 }
             }
         }

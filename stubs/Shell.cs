@@ -206,8 +206,7 @@ namespace EPiServer.Shell.Services.Rest
         public override IController CreateController(RequestContext requestContext, string controllerName)
         {
             var storeName = requestContext.RouteData.Values["store"] as string;
-            var storeType = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.GlobalAssemblyCache && !a.IsDynamic).SelectMany(a => a.GetTypes())
-                .FirstOrDefault(t => t.GetCustomAttributes(typeof(RestStoreAttribute), false).Cast<RestStoreAttribute>()
+            var storeType = LoadedClasses.All.FirstOrDefault(t => t.GetCustomAttributes(typeof(RestStoreAttribute), false).Cast<RestStoreAttribute>()
                     .Any(r => r.StoreName.Equals(storeName, StringComparison.OrdinalIgnoreCase)));
             if (storeType == null) return base.CreateController(requestContext, controllerName);
             return (IController)ServiceLocator.Current.GetInstance(storeType);

@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
+using EPiServer.ServiceLocation;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
 using Newtonsoft.Json.Linq;
@@ -158,14 +159,13 @@ namespace Microsoft.AspNet.SignalR
 
         private static Type FindHub(string hubName)
         {
-            return AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.GlobalAssemblyCache && !a.IsDynamic).SelectMany(a => a.GetTypes())
-                .First(t => typeof(Hub).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttributes(typeof(HubNameAttribute), false)
+            return LoadedClasses.All.First(t => typeof(Hub).IsAssignableFrom(t) && t.GetCustomAttributes(typeof(HubNameAttribute), false)
                     .Cast<HubNameAttribute>().Select(h => h.HubName).DefaultIfEmpty(t.Name).First().Equals(hubName, StringComparison.OrdinalIgnoreCase));
         }
 
-        private object Run(HubConnection connection, string hubName, Func<Hub, object> call)
+        private object Run(HubConnection connection, Type hubType, Func<Hub, object> call)
         {
-            var hub = (Hub)Activator.CreateInstance(FindHub(hubName));
+            var hub = (Hub)Activator.CreateInstance(hubType);
             hub.Context = new HubCallerContext(connection.ConnectionId, connection.User);
             var principal = Thread.CurrentPrincipal;
             Thread.CurrentPrincipal = connection.User;
@@ -189,7 +189,7 @@ namespace Microsoft.AspNet.SignalR
             EnsureMapped();
             var connection = new HubConnection { ConnectionId = Guid.NewGuid().ToString(), User = user, Receive = receive, Groups = new ConcurrentDictionary<string, bool>() };
             _connections[connection.ConnectionId] = connection;
-            Run(connection, hubName, hub => hub.OnConnected());
+            Run(connection, FindHub(hubName), hub => hub.OnConnected());
             return connection.ConnectionId;
         }
 
@@ -197,7 +197,7 @@ namespace Microsoft.AspNet.SignalR
         {
             HubConnection connection;
             if (!_connections.TryRemove(connectionId, out connection)) return;
-            Run(connection, hubName, hub => hub.OnDisconnected());
+            Run(connection, FindHub(hubName), hub => hub.OnDisconnected());
         }
 
         /// <summary>Calls the hub method named by [HubMethodName] (or its own name) with one JSON argument.</summary>
@@ -206,12 +206,13 @@ namespace Microsoft.AspNet.SignalR
             EnsureMapped();
             HubConnection connection;
             if (!_connections.TryGetValue(connectionId, out connection)) throw new InvalidOperationException("The connection is not open.");
-            var method = FindHub(hubName).GetMethods(BindingFlags.Public | BindingFlags.Instance).First(m =>
+            var hubType = FindHub(hubName);
+            var method = hubType.GetMethods(BindingFlags.Public | BindingFlags.Instance).First(m =>
                 m.GetCustomAttributes(typeof(HubMethodNameAttribute), false).Cast<HubMethodNameAttribute>().Select(a => a.MethodName)
                     .DefaultIfEmpty(m.Name).First().Equals(methodName, StringComparison.OrdinalIgnoreCase));
             var arguments = method.GetParameters().Select(p => JToken.Parse(jsonArgument).ToObject(p.ParameterType)).ToArray();
             returnsValue = method.ReturnType != typeof(void) && method.ReturnType != typeof(Task);
-            return Run(connection, hubName, hub => method.Invoke(hub, arguments));
+            return Run(connection, hubType, hub => method.Invoke(hub, arguments));
         }
     }
 }
