@@ -179,11 +179,17 @@ namespace EPiServer.ContentCollaboration.Tests
         public void SavePersonalizeSettingIsReadBackByTheShell()
         {
             var host = new ExampleHostRun();
-            host.Run("connect alice", "hub alice savepersonalizesetting {\"EmailNotificationType\":1,\"IsShowedNoEmailNotification\":true}", "shell alice", "shell bob");
+            host.Run("connect alice", "connect bob",
+                "hub bob post {\"ContentLink\":\"6\",\"Message\":\"one\",\"Users\":[\"carol\"]}",
+                "hub bob post {\"ContentLink\":\"6\",\"Message\":\"two\",\"Users\":[\"erin\"]}",
+                "hub bob savepersonalizesetting {\"EmailNotificationType\":0,\"IsShowedNoEmailNotification\":true}",
+                "shell bob", "shell alice", "disconnect bob",
+                "hub alice post {\"ContentLink\":\"6\",\"Message\":\"three\",\"Users\":[\"bob\"]}");
 
-            Assert.Contains(host.Output, l => l.StartsWith("module ") && l.Contains("\"UserName\":\"alice\"")
-                && l.Contains("\"IsShowedNoEmailNotification\":true,\"EmailNotificationType\":1,\"EmailNotificationTypeName\":\"Always\""));
-            Assert.Contains(host.Output, l => l.StartsWith("module ") && l.Contains("\"UserName\":\"bob\"") && l.Contains("\"EmailNotificationTypeName\":\"WhenOffline\""));
+            Assert.Contains(host.Output, l => l.StartsWith("module ") && l.Contains("\"UserName\":\"bob\"")
+                && l.Contains("\"IsShowedNoEmailNotification\":true,\"EmailNotificationType\":0,\"EmailNotificationTypeName\":\"Never\""));
+            Assert.Contains(host.Output, l => l.StartsWith("module ") && l.Contains("\"UserName\":\"alice\"") && l.Contains("\"EmailNotificationTypeName\":\"WhenOffline\""));
+            Assert.DoesNotContain(host.Mails, m => m.Contains("To: bob@example.com"));
         }
     }
 }

@@ -23,7 +23,7 @@ namespace EPiServer.ContentCollaboration.DataAccess
             var savedPersonalizeSetting = this.GetListingFromCacheOrDDS(userName, s => s.UserName.Equals(userName, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
             if (savedPersonalizeSetting == null)
             {
-                savedPersonalizeSetting = new PersonalizeSettings(EmailNotificationTypes.WhenOffline);
+                savedPersonalizeSetting = new PersonalizeSettings(EmailNotificationTypes.WhenOffline, userName);
                 Save(savedPersonalizeSetting);
             }
 
