@@ -71,7 +71,8 @@ namespace ExampleHost
     /// <summary>Runs in the ASP.NET application domain: the CMS's start and the commands.</summary>
     public class Host : MarshalByRefObject
     {
-        public static readonly Guid OtherServerRaiserId = new Guid("{0A7D3E7B-5D9C-4F65-9C1E-3E5E2D7C1B01}");
+        /// <summary>Another server of the farm: it raises with the id that every server of the farm once shared.</summary>
+        public static readonly Guid OtherServerRaiserId = new Guid("{387C3E45-598C-48F4-BFF0-941BCFFE3B27}");
         private const string HubName = "feedhub";
         private readonly Dictionary<string, string> _connections = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> _hiddenFields = new Dictionary<string, string>();

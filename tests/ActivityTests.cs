@@ -43,12 +43,14 @@ namespace EPiServer.ContentCollaboration.Tests
             host.Run("connect alice", "connect bob", "save alice 6_13", "hub bob post {\"ContentLink\":\"6_13\",\"Message\":\"on the draft\"}",
                 "hub bob spyevent {\"ContentLink\":\"6_14\",\"ActivityType\":\"Saved\"}",
                 "hub alice spyevent {\"ContentLink\":\"6_13\",\"ActivityType\":\"DeleteContentVersion\",\"ContentName\":\"Old draft\",\"ContentLanguage\":\"en\"}",
+                "connect dave", "hub dave spyevent {\"ContentLink\":\"8_30\",\"ActivityType\":\"Published\"}",
                 Feed + "6_13 items=0-9", "get alice " + Subscription + "6_13");
 
             Assert.Contains(host.Pushes("bob", "subscription_update"), p => p.Contains("\"ContentLink\":\"6_14\",\"IsActive\":true,\"SubscribeType\":\"LanguageOnly\",\"LanguageName\":\"sv\""));
             Assert.Contains(host.Pushes("bob", "create"), p => p.Contains("\"ActivityType\":\"Saved\"") && p.Contains("\"Language\":\"sv\""));
             Assert.Contains(host.Pushes("alice", "create"), p => p.Contains("\"ActivityType\":\"DeleteContentVersion\"") && p.Contains("\"ContentName\":\"Start\""));
             Assert.Contains(host.Pushes("alice", "delete"), p => p.Contains("on the draft"));
+            Assert.DoesNotContain(host.Output, l => l.Contains("\"ContentLink\":\"8"));
             Assert.Equal(new[] { "[]", "HTTP 200", "null" }, host.Output.Skip(host.Output.Count - 3));
         }
 

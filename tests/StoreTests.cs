@@ -96,14 +96,16 @@ namespace EPiServer.ContentCollaboration.Tests
         {
             var host = new ExampleHostRun();
             Discussion(host);
+            var news = ExampleHostRun.Id(host.WaitFor("\"Message\":\"bob on news\""));
             host.Send("get dave " + Feed + "?parentFeedId=" + ExampleHostRun.FeedRoot + "&contentLink=7 items=0-9",
+                "# no content link", "get dave " + Feed + "?id=" + news, "get dave " + Feed + "?parentFeedId=" + ExampleHostRun.FeedRoot + " items=0-9",
                 "get alice " + Subscriptions + "?query=unknown&contentLink=6",
                 "get alice " + Users + "?query=getusersincurrentlink&isOnline=false");
             host.Finish();
 
             Assert.Equal("null", After(host, "Content-Range: items 0-9/"));
             Assert.Equal(new[] { "HTTP 200", "null" }, host.Output.Skip(host.Output.Count - 2));
-            Assert.DoesNotContain(host.Output, l => l.StartsWith("[") && l.Contains("bob on news"));
+            Assert.DoesNotContain(host.Output, l => !l.Contains(" <- ") && l.Contains("bob on news"));
         }
 
         [Fact]

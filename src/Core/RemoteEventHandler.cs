@@ -19,7 +19,7 @@ namespace EPiServer.ContentCollaboration.Core
         protected static readonly ILogger _logger = LogManager.GetLogger();
 
         public static readonly Guid ContentCollaborationEventId = new Guid("{5F427083-CA26-4397-BCE1-268473D4111D}");
-        public static readonly Guid ContentCollaborationEventRaiserId = new Guid("{387C3E45-598C-48F4-BFF0-941BCFFE3B27}");
+        public static readonly Guid ContentCollaborationEventRaiserId = Guid.NewGuid();
 
         protected Injected<ServiceAccessor<NotificationHandler>> _notificationHandler;
 

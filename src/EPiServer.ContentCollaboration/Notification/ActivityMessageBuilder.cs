@@ -56,7 +56,7 @@ namespace EPiServer.ContentCollaboration.Notification
             string localizationName = string.Format("/episerver/components/contentcollaboration/activitytypes/{0}", feedItem.ActivityType.ToLower());
 
             var versionableContent = feedItem.ContentLink.ToContent() as IVersionable;
-            string timeToActionContent = string.Format(_localizationService.Service().GetString(localizationName), versionableContent.StartPublish.ToFriendlyDateTimeString());
+            string timeToActionContent = string.Format(_localizationService.Service().GetString(localizationName), (versionableContent != null ? versionableContent.StartPublish : null).ToFriendlyDateTimeString());
 
             return string.Format("{0} {1}", actionName, timeToActionContent);
         }

@@ -34,7 +34,9 @@ namespace EPiServer.ContentCollaboration.Rest
         {
             if (!HasAccess(contentLink)) return Rest(null, range);
 
-            if (id.HasValue) return Rest(_feedDataRepository.Get(id.Value).ToViewModel<FeedDataViewModel, FeedData>());
+            FeedData feedItem = id.HasValue ? _feedDataRepository.Get(id.Value) : null;
+            if (feedItem != null && !HasAccess(feedItem.ContentLink)) return Rest(null, range);
+            if (id.HasValue) return Rest(feedItem.ToViewModel<FeedDataViewModel, FeedData>());
             if (parentFeedId.HasValue) return GetChildren(parentFeedId, contentLink, users, sortColumns, range, isShowAll);
 
             return Rest(null, range);
@@ -48,7 +50,7 @@ namespace EPiServer.ContentCollaboration.Rest
                 Users = users
             };
 
-            IEnumerable<FeedData> feedDatas = _feedDataRepository.GetChildren(parentFeedId.Value, context);
+            IEnumerable<FeedData> feedDatas = _feedDataRepository.GetChildren(parentFeedId.Value, context).Where(f => HasAccess(f.ContentLink));
 
             // by default when the rest call skip or take properties, total will not set. So set total count here manual.
             int totalCount = feedDatas.Count();

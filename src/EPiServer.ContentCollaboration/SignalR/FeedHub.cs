@@ -83,6 +83,7 @@ namespace EPiServer.ContentCollaboration.SignalR
                 else
                 {
                     FeedData parentFeedData = _feedDataRepository.Service().Get(postedData.ParentFeedId);
+                    if (parentFeedData == null) return;
                     newFeed = new CommentData(parentFeedData.Id, postedData.Message, parentFeedData.ContentLink);
                 }
 
@@ -228,6 +229,7 @@ namespace EPiServer.ContentCollaboration.SignalR
         [HubMethodName("spyevent")]
         public void ContentEventAgentSpy(PostDataViewModel postedData)
         {
+            if (!HasAccess(postedData.ContentLink.ToReferenceWithoutVersion())) return;
             var contentEvent = new ContentEventArgs(postedData.ContentLink);
             contentEvent.Items.Add("ContentName", postedData.ContentName);
             contentEvent.Items.Add("ContentLanguage", postedData.ContentLanguage);

@@ -89,6 +89,7 @@ namespace EPiServer.ContentCollaboration.DataAccess
             }
 
             this.DeleteItem(subscribeMap, BuildDataCacheKey(subscribeMap.Subscriber), s=>s.Id == subscribeMap.Id);
+            this.InsertUpdateDeleteItemFromCache(null, BuildDataCacheKey(subscribeMap.ContentLink.ToReferenceWithoutVersion()), s => s.Id == subscribeMap.Id);
         }
 
         public IEnumerable<SubscribeMap> GetRegisteredSubList(string username)
