@@ -63,8 +63,9 @@ namespace EPiServer.ContentCollaboration.Configuration
 
                             var configuration = ConfigurationManager
                                             .OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = localPath }, ConfigurationUserLevel.None);
-                            settings = configuration.GetSection("contentCollaboration") as ContentCollaborationSection;
-                            settings.CurrentConfiguration = configuration;
+                            var section = configuration.GetSection("contentCollaboration") as ContentCollaborationSection;
+                            section.CurrentConfiguration = configuration;
+                            settings = section;
                         }
 
                     }

@@ -182,7 +182,7 @@ namespace EPiServer.ContentCollaboration.Extensions
             {
                 return _localizationService.Service().GetString("/episerver/components/contentcollaboration/tomorrow") + " " + date.ToShortTimeString();
             }
-            return date.ToString("MMM dd, HH:mm tt", CultureInfo.CurrentUICulture);
+            return date.ToString("MMM dd, hh:mm tt", CultureInfo.CurrentUICulture);
         }
     }
 }

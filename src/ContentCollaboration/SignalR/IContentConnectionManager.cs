@@ -17,7 +17,7 @@ namespace EPiServer.ContentCollaboration.SignalR
         Task LeaveContentVersionDicussion(string connectionId, ContentReference versionId);
         Task LeaveContentLanguageDicussion(string connectionId, ContentReference contentLink, string languageName);
         Task LeaveAllContentLanguageDiscussion(string connectionId, ContentReference contentLink);
-        Task LeaveContentDicussionWasRegistered(string connectionId);
+        Task LeaveContentDicussionWasRegistered(string connectionId, string userName = null);
         Task LeaveGroup(string connectionId, string groupName);
         string GetContentVersionDiscussionName(ContentReference contentLink);
         string GetContentLanguageDiscussionName(ContentReference contentLink, string languageName);

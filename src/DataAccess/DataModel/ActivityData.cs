@@ -50,10 +50,10 @@ namespace EPiServer.ContentCollaboration.DataAccess
             if (content != null)
             {
                 this.ContentLink = content.ContentLink;
-                var localizable = content as ILocalizable;
-                this.ContentName = content != null ? content.Name : LocalizationService.Current.GetString("/episerver/components/contentcollaboration/contentversions/versionstatus/versionnotfound");
-                this.Language = (localizable != null) ? localizable.Language.Name : ContentLanguage.PreferredCulture.Name;
             }
+            var localizable = content as ILocalizable;
+            this.ContentName = content != null ? content.Name : LocalizationService.Current.GetString("/episerver/components/contentcollaboration/contentversions/versionstatus/versionnotfound");
+            this.Language = (localizable != null) ? localizable.Language.Name : ContentLanguage.PreferredCulture.Name;
         }
     }
 

@@ -58,12 +58,14 @@ namespace EPiServer.ContentCollaboration.Notification
 
                 MembershipUser user = System.Web.Security.Membership.GetUser(userName);
                 string email = EPiServerProfile.Get(userName).EmailWithMembershipFallback;
-                MailMessage message = new MailMessage(_emailNotificationBuilder.Service().From, email, _emailNotificationBuilder.Service().GetSubject(userName, feedItem), _emailNotificationBuilder.Service().GetBody(userName, feedItem));
-                message.IsBodyHtml = _emailNotificationBuilder.Service().IsBodyHtml;
+                using (MailMessage message = new MailMessage(_emailNotificationBuilder.Service().From, email, _emailNotificationBuilder.Service().GetSubject(userName, feedItem), _emailNotificationBuilder.Service().GetBody(userName, feedItem)))
+                {
+                    message.IsBodyHtml = _emailNotificationBuilder.Service().IsBodyHtml;
 
-                //use SmtpClient that configured in web.config
-                SmtpClient client = new SmtpClient();
-                client.Send(message);
+                    //use SmtpClient that configured in web.config
+                    using (SmtpClient client = new SmtpClient())
+                        client.Send(message);
+                }
             }
             catch (Exception ex)
             {

@@ -69,11 +69,11 @@ namespace EPiServer.ContentCollaboration.SignalR
             });
         }
 
-        public Task LeaveContentDicussionWasRegistered(string connectionId)
+        public Task LeaveContentDicussionWasRegistered(string connectionId, string userName = null)
         {
             return Task.Run(() =>
             {
-                var allSubList = from s in _subscribeRepository.Service().GetRegisteredSubList(PrincipalInfo.Current.Name)
+                var allSubList = from s in _subscribeRepository.Service().GetRegisteredSubList(userName ?? PrincipalInfo.Current.Name)
                                  where s.IsActive == true
                                  select s;
 
@@ -101,7 +101,7 @@ namespace EPiServer.ContentCollaboration.SignalR
                         {
                             foreach (var s in g)
                             {
-                                LeaveContentVersionDicussion(connectionId, s.ContentLink);
+                                LeaveGroup(connectionId, GetContentVersionDiscussionName(s.ContentLink));
                             }
                         }
                     }
@@ -143,7 +143,7 @@ namespace EPiServer.ContentCollaboration.SignalR
             lock (_syncRoot)
             {
                 _hubCallerContexts = _hubCallerContexts.Except(_hubCallerContexts.Where((c) => { return c.ConnectionId.Equals(clientContext.ConnectionId); })).ToList();
-                LeaveContentDicussionWasRegistered(clientContext.ConnectionId);
+                LeaveContentDicussionWasRegistered(clientContext.ConnectionId, clientContext.User.Identity.Name);
             }
         }
 
@@ -215,7 +215,7 @@ namespace EPiServer.ContentCollaboration.SignalR
 
         public bool IsConnected(string userName)
         {
-            return _hubCallerContexts.Any((c) => { return c.User.Identity.Name.Equals(userName, System.StringComparison.InvariantCultureIgnoreCase); });
+            lock (_syncRoot) return _hubCallerContexts.Any((c) => { return c.User.Identity.Name.Equals(userName, System.StringComparison.InvariantCultureIgnoreCase); });
         }
 
         public dynamic GetAllClients()
@@ -230,7 +230,8 @@ namespace EPiServer.ContentCollaboration.SignalR
 
         public string GetClientIdByUser(string userName)
         {
-            var caller = _hubCallerContexts.FirstOrDefault(c => c.User.Identity.Name.Equals(userName, System.StringComparison.InvariantCultureIgnoreCase));
+            HubCallerContext caller;
+            lock (_syncRoot) caller = _hubCallerContexts.FirstOrDefault(c => c.User.Identity.Name.Equals(userName, System.StringComparison.InvariantCultureIgnoreCase));
 
             return caller == null ? null : caller.ConnectionId;
         }
