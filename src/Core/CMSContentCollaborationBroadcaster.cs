@@ -1,6 +1,7 @@
 using EPiServer.ContentCollaboration.Core;
 using EPiServer.ContentCollaboration.DataAccess;
 using EPiServer.ContentCollaboration.Extensions;
+using EPiServer.ContentCollaboration.SignalR;
 using EPiServer.Core;
 using EPiServer.Logging;
 using EPiServer.Security;
@@ -93,7 +94,7 @@ namespace EPiServer.ContentCollaboration.Core
                 if (newSub != null)
                 {
                     _connectionManager.Service().JoinGroup(_connectionManager.Service().GetClientIdByUser(newSub.Subscriber), _connectionManager.Service().GetGroupNameBySubscription(newSub));
-                    _subscriptionEchoService.Service().BroadcastToClients("subscription_update", newSub);
+                    _subscriptionEchoService.Service().BroadcastToClients(SubscriptionActions.UPDATE, newSub);
                 }
             });
         }

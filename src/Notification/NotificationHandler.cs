@@ -112,7 +112,7 @@ namespace EPiServer.ContentCollaboration.Notification
                                     _connectionManager.JoinGroup(clientId, groupName).Wait();
                                 }
 
-                                Task.Run(() => _subscriptionEchoService.BroadcastToClients("subscription_update", subscription));
+                                Task.Run(() => _subscriptionEchoService.BroadcastToClients(SubscriptionActions.UPDATE, subscription));
 
                                 Task.Run(() =>
                                 {

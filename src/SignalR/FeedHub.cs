@@ -89,7 +89,7 @@ namespace EPiServer.ContentCollaboration.SignalR
 
                 if (HasAccess(newFeed.ContentLink))
                 {
-                    _feedEchoService.Service().ExcuteAction("create", newFeed, () =>
+                    _feedEchoService.Service().ExcuteAction(FeedActions.CREATE, newFeed, () =>
                     {
                         _feedDataRepository.Service().Save(newFeed);
                     });
@@ -115,7 +115,7 @@ namespace EPiServer.ContentCollaboration.SignalR
 
                 if (feedItem != null && feedItem.CreatedBy.Equals(PrincipalInfo.Current.Name, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    _feedEchoService.Service().ExcuteAction("delete", feedItem, () =>
+                    _feedEchoService.Service().ExcuteAction(FeedActions.DELETE, feedItem, () =>
                     {
                         _feedDataRepository.Service().Delete(feedItem);
                     });
@@ -142,7 +142,7 @@ namespace EPiServer.ContentCollaboration.SignalR
                     feedItem.Message = feedModel.Message;
                     feedItem.LastUpdateDate = DateTime.Now;
 
-                    _feedEchoService.Service().ExcuteAction("update", feedItem, () =>
+                    _feedEchoService.Service().ExcuteAction(FeedActions.UPDATE, feedItem, () =>
                     {
                         _feedDataRepository.Service().Save(feedItem, DataAccess.SaveActions.Update);
                     });
@@ -196,7 +196,7 @@ namespace EPiServer.ContentCollaboration.SignalR
                 {
                     await _connectionManager.Service().LeaveContentDicussionWasRegistered(Context.ConnectionId);
                     var subMap = _subscribeRepository.Service().Register(PrincipalInfo.Current.Name, contentLink, language, DateTime.Now, subscribeType.Value);
-                    _subscriptionEchoService.Service().BroadcastToClients("subscription_update", subMap);
+                    _subscriptionEchoService.Service().BroadcastToClients(SubscriptionActions.UPDATE, subMap);
                     await _connectionManager.Service().JoinContentDicussionWasRegistered(Context.ConnectionId);
                 }
             });

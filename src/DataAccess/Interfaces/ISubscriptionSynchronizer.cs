@@ -13,6 +13,6 @@ namespace EPiServer.ContentCollaboration.DataAccess
     internal interface ISynchronizeWorker
     {
         int Order { get;}
-        Task DoWork(SubscribeMap currentWork, IEnumerable<SubscribeMap> workQueue, Func<SubscribeMap, Guid> timeKeepingMethod);
+        Task DoWork(SubscribeMap currentWork, IEnumerable<SubscribeMap> workQueue, Func<SubscribeMap, Guid> saveMethod);
     }
 }

@@ -10,7 +10,7 @@ namespace EPiServer.ContentCollaboration.DataAccess
     [ServiceConfiguration(typeof(ActiveAllLanguagesWorker), Lifecycle = ServiceInstanceScope.HttpContext)]
     internal class ActiveAllLanguagesWorker : ISynchronizeWorker
     {
-        public Task DoWork(SubscribeMap currentWork, IEnumerable<SubscribeMap> workQueue, Func<SubscribeMap, Guid> timeKeepingMethod)
+        public Task DoWork(SubscribeMap currentWork, IEnumerable<SubscribeMap> workQueue, Func<SubscribeMap, Guid> saveMethod)
         {
             return Task.Run(delegate {
                 foreach (var subscribeMap in workQueue)
@@ -18,7 +18,7 @@ namespace EPiServer.ContentCollaboration.DataAccess
                     subscribeMap.SubscribeType = currentWork.SubscribeType;
                     subscribeMap.IsActive = true;
                     subscribeMap.RegisterDate = currentWork.RegisterDate;
-                    timeKeepingMethod(subscribeMap);
+                    saveMethod(subscribeMap);
                 }
             });
         }

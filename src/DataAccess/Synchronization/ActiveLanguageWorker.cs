@@ -10,7 +10,7 @@ namespace EPiServer.ContentCollaboration.DataAccess
     [ServiceConfiguration(typeof(ActiveLanguageWorker), Lifecycle = ServiceInstanceScope.HttpContext)]
     internal class ActiveLanguageWorker : ISynchronizeWorker
     {
-        public Task DoWork(SubscribeMap currentWork, IEnumerable<SubscribeMap> workQueue, Func<SubscribeMap, Guid> timeKeepingMethod)
+        public Task DoWork(SubscribeMap currentWork, IEnumerable<SubscribeMap> workQueue, Func<SubscribeMap, Guid> saveMethod)
         {
             return Task.Run(delegate
             {
@@ -23,7 +23,7 @@ namespace EPiServer.ContentCollaboration.DataAccess
                         {
                             subscribeMap.IsActive = false;
                             subscribeMap.UnregisterDate = currentWork.RegisterDate;
-                            timeKeepingMethod(subscribeMap);
+                            saveMethod(subscribeMap);
                         }
 
                     }
@@ -35,7 +35,7 @@ namespace EPiServer.ContentCollaboration.DataAccess
                     subscribeMap.IsActive = true;
                     subscribeMap.RegisterDate = currentWork.RegisterDate;
                     subscribeMap.SubscribeType = currentWork.SubscribeType;
-                    timeKeepingMethod(subscribeMap);
+                    saveMethod(subscribeMap);
                 }
             });
         }

@@ -12,7 +12,7 @@ namespace EPiServer.ContentCollaboration.DataAccess
     [ServiceConfiguration(typeof(ActiveVersionWorker), Lifecycle = ServiceInstanceScope.HttpContext)]
     internal class ActiveVersionWorker : ISynchronizeWorker
     {
-        public Task DoWork(SubscribeMap currentWork, IEnumerable<SubscribeMap> workQueue, Func<SubscribeMap, Guid> timeKeepingMethod)
+        public Task DoWork(SubscribeMap currentWork, IEnumerable<SubscribeMap> workQueue, Func<SubscribeMap, Guid> saveMethod)
         {
             return Task.Run(delegate {
                 var subCollection = workQueue.Where(w => w.IsActive && (w.SubscribeType == SubscribeTypes.All || w.Language.Equals(currentWork.Language)));
@@ -27,7 +27,7 @@ namespace EPiServer.ContentCollaboration.DataAccess
                         {
                             subscribeMap.IsActive = false;
                             subscribeMap.UnregisterDate = currentWork.RegisterDate;
-                            timeKeepingMethod(subscribeMap);
+                            saveMethod(subscribeMap);
                         }
                     }
                 }

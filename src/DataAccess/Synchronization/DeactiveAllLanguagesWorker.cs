@@ -10,14 +10,14 @@ namespace EPiServer.ContentCollaboration.DataAccess
     [ServiceConfiguration(typeof(DeactiveAllLanguagesWorker), Lifecycle = ServiceInstanceScope.HttpContext)]
     internal class DeactiveAllLanguagesWorker : ISynchronizeWorker
     {
-        public Task DoWork(SubscribeMap currentWork, IEnumerable<SubscribeMap> workQueue, Func<SubscribeMap, Guid> timeKeepingMethod)
+        public Task DoWork(SubscribeMap currentWork, IEnumerable<SubscribeMap> workQueue, Func<SubscribeMap, Guid> saveMethod)
         {
             return Task.Run(delegate {
                 foreach (var subscribeMap in workQueue)
                 {
                     subscribeMap.IsActive = false;
                     subscribeMap.UnregisterDate = currentWork.UnregisterDate;
-                    timeKeepingMethod(subscribeMap);
+                    saveMethod(subscribeMap);
                 }
             });
         }

@@ -11,14 +11,14 @@ namespace EPiServer.ContentCollaboration.DataAccess
     [ServiceConfiguration(typeof(DeactiveLanguageWorker), Lifecycle = ServiceInstanceScope.HttpContext)]
     internal class DeactiveLanguageWorker : ISynchronizeWorker
     {
-        public Task DoWork(SubscribeMap currentWork, IEnumerable<SubscribeMap> workQueue, Func<SubscribeMap, Guid> timeKeepingMethod)
+        public Task DoWork(SubscribeMap currentWork, IEnumerable<SubscribeMap> workQueue, Func<SubscribeMap, Guid> saveMethod)
         {
             return Task.Run(delegate {
                 foreach (var subscribeMap in workQueue.Where(s => s.Language.Equals(currentWork.Language)))
                 {
                     subscribeMap.IsActive = false;
                     subscribeMap.UnregisterDate = currentWork.UnregisterDate;
-                    timeKeepingMethod(subscribeMap);
+                    saveMethod(subscribeMap);
                 }
             });
         }

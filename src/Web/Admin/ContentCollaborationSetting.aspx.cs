@@ -57,12 +57,12 @@ namespace EPiServer.ContentCollaboration.Web.Admin
 			ContentCollaborationSection contentCollaborationSection = ContentCollaborationSection.Instance;
 			contentCollaborationSection.AllowToEditAndDeleteComments = AllowEditDeleteCheckBox.Checked;
             contentCollaborationSection.ClearFeedWhenDeleteVersions = ClearFeedWhenDeleteVersions.Checked;
-			((System.Configuration.Configuration)contentCollaborationSection.CurrentConfiguration).Save();
+			contentCollaborationSection.CurrentConfiguration.Save();
 
 
 			ShowMessage(Translate("/episerver/components/contentcollaboration/admin/savesuccess"), null, false);
 
-			ServiceLocator.Current.GetInstance<ConfigruationEchoService>().BroadcastToClients("globalConfiguration_update", new GlobalSettingsModel());
+			ServiceLocator.Current.GetInstance<ConfigruationEchoService>().BroadcastToClients(ConfigruationActions.UPDATE, new GlobalSettingsModel());
 		}
 
 		protected string ModuleHelpUrl
